@@ -130,8 +130,7 @@ namespace MorFin_Auth
         public int GetSDKVersion(out string Ver)
         {
             int errorCode = -1;
-            // Fixed 20-byte buffer for the version string. Decoding all 20 bytes keeps any
-            // trailing NUL characters in Ver.
+            // Fixed 20-byte buffer for the version string.
             byte[] SdkVersion = new byte[20];
 
             try
@@ -140,8 +139,8 @@ namespace MorFin_Auth
 
                 if (errorCode == 0)
                 {
-                    // Trailing NUL padding from the native buffer is not trimmed.
-                    Ver = System.Text.Encoding.Default.GetString(SdkVersion);
+                    // Trailing NUL padding from the native buffer is trimmed.
+                    Ver = System.Text.Encoding.Default.GetString(SdkVersion).TrimEnd('\0');
                 }
                 else
                 {
@@ -197,6 +196,7 @@ namespace MorFin_Auth
                     // sizes are 0.
                     intTemplateLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 5000;
                     intImageLen = (StDeviceInfo.Width * StDeviceInfo.Height) + 20000;
+                    deviceInfo = StDeviceInfo;
                 }
             }
             catch (Exception ex)
@@ -698,23 +698,25 @@ namespace MorFin_Auth
                 }
 
                 // OnPreview runs on a new thread for each frame, so the native callback returns
-                // without waiting for the UI. Frames can then be handled out of order.
+                // without waiting for the UI. Frames can then be handled out of order. The thread
+                // gets this frame's object, which the next callback may replace in the field.
+                CaptureData PreviewData = ObjCaptureData;
                 System.Threading.ThreadStart ts = new System.Threading.ThreadStart(delegate()
                {
                    if (OnPreview != null)
                    {
-                       OnPreview.Invoke(ObjCaptureData);
+                       OnPreview.Invoke(PreviewData);
                    }
                });
                 Thread t2 = new Thread(ts);
 
-                // The thread is already running when IsBackground is set; it only matters if the
-                // thread is still alive at process exit.
-                t2.Start();
-
                 //Set the priority of the thread.
                 t2.Priority = ThreadPriority.Normal;
                 t2.IsBackground = true;
+
+                // Started last: a thread that has already ended can't take a priority (Mono
+                // aborts the process).
+                t2.Start();
 
             }
             catch (Exception)
@@ -820,8 +822,7 @@ namespace MorFin_Auth
         
 
         /// <summary>
-        /// Returns the field set in the constructor. Init fills the caller's struct, not this
-        /// field.
+        /// Returns the device info that the last successful Init filled; blank before any.
         /// </summary>
         public FINGER_DEVICE_INFO GetDeviceInfo()
         {
@@ -959,8 +960,10 @@ namespace MorFin_Auth
                 {
                     byte[] MorFinAuthCoreDll = (byte[])rm.GetObject(MorFinAuthCore);
 
-                    // Overwrites the file on every construction. If the DLL is already loaded, the
-                    // write fails and the failure is ignored here.
+                    // Deletes the old file before writing it, so that a copy already loaded keeps
+                    // its own file. Where a loaded DLL can't be deleted, that throws and the
+                    // failure is ignored here.
+                    File.Delete(DllPthMorFinAuthCore);
                     File.WriteAllBytes(DllPthMorFinAuthCore, MorFinAuthCoreDll);
 
                 }
@@ -972,6 +975,7 @@ namespace MorFin_Auth
                 {
 
                     byte[] iengineDll = (byte[])rm.GetObject(iengine);
+                    File.Delete(DllPthiengine);
                     File.WriteAllBytes(DllPthiengine, iengineDll);
                 }
                 catch (Exception ex)
