@@ -92,13 +92,12 @@ namespace MorFin_Auth.Tests
             return condition();
         }
 
-        static List<T> Collect<T>(List<T> list, T item)
+        static void Collect<T>(List<T> list, T item)
         {
             lock (list)
             {
                 list.Add(item);
             }
-            return list;
         }
 
         [Fact]
