@@ -183,10 +183,8 @@ namespace MorFin_Auth
             {
                 int ProductLen = pcProductName.Length;
 
-                // pcClientKey goes through Encoding.GetBytes, which throws ArgumentNullException
-                // on null. The caller therefore has to pass a string, such as an empty one, even
-                // though the doc comment says nullptr.
-                errorCode = MorFinAuthNative.InitDevice(System.Text.Encoding.Default.GetBytes(pcProductName), ProductLen, ref StDeviceInfo, System.Text.Encoding.Default.GetBytes(pcClientKey));
+                // A null pcClientKey, as the doc comment says, is handed on as a null pointer.
+                errorCode = MorFinAuthNative.InitDevice(System.Text.Encoding.Default.GetBytes(pcProductName), ProductLen, ref StDeviceInfo, pcClientKey == null ? null : System.Text.Encoding.Default.GetBytes(pcClientKey));
 
                 if (errorCode == 0)
                 {
@@ -647,9 +645,9 @@ namespace MorFin_Auth
                 ObjCaptureData._Quality = Quality;
                 ObjCaptureData._Nfiq = NFIQ;
 
-                // Throws NullReferenceException if no handler is attached. That exception is
-                // logged and rethrown into the native caller.
-                OnCaptureCompleted.Invoke(ObjCaptureData);
+                // Raised only when a handler is attached; the event is read once, so a handler
+                // removed meanwhile can't make it throw into the native caller.
+                OnCaptureCompleted?.Invoke(ObjCaptureData);
             }
             catch (Exception ex)
             {
@@ -672,14 +670,11 @@ namespace MorFin_Auth
                     try
                     {
                         Bitmap dataimage;
-                        // The Bitmap is built from the stream and then the stream is disposed.
-                        // GDI+ may need the source stream for the bitmap's lifetime, so pixel
-                        // access on this image can fail later.
-                        using (MemoryStream dataws = new MemoryStream(bmpBytes))
-                        {
-                            //Image
-                            dataimage = new Bitmap(dataws);
-                        }
+                        // GDI+ may read the source stream for the bitmap's whole lifetime, so the
+                        // stream is left open; a MemoryStream holds no unmanaged resource.
+                        MemoryStream dataws = new MemoryStream(bmpBytes);
+                        //Image
+                        dataimage = new Bitmap(dataws);
                         ObjCaptureData._AutoCaptureBitmap = dataimage;
                     }
                     catch (Exception ex)
@@ -692,8 +687,11 @@ namespace MorFin_Auth
                 else
                 {
                     // On a non-zero code the previous CaptureData, already shared with earlier
-                    // handlers, is updated in place. If no frame has arrived yet, ObjCaptureData
-                    // is null and the exception is swallowed below.
+                    // handlers, is updated in place; a new one is made if none has come yet.
+                    if (ObjCaptureData == null)
+                    {
+                        ObjCaptureData = new CaptureData();
+                    }
                     ObjCaptureData._ErrorCode = ErrorCode;
                 }
 
@@ -703,9 +701,11 @@ namespace MorFin_Auth
                 CaptureData PreviewData = ObjCaptureData;
                 System.Threading.ThreadStart ts = new System.Threading.ThreadStart(delegate()
                {
-                   if (OnPreview != null)
+                   // The event is read once, so a handler removed meanwhile can't make it throw.
+                   OnPreviewDataHandler PreviewHandler = OnPreview;
+                   if (PreviewHandler != null)
                    {
-                       OnPreview.Invoke(PreviewData);
+                       PreviewHandler.Invoke(PreviewData);
                    }
                });
                 Thread t2 = new Thread(ts);
@@ -769,7 +769,7 @@ namespace MorFin_Auth
             try
             {
                 // Same rule as ParseArray: a new object on success, while an error code overwrites
-                // the shared object.
+                // the shared object, or a new one if none has come yet.
                 if (ErrorCode == 0)
                 {
                     ObjCaptureData = new CaptureData();
@@ -778,6 +778,10 @@ namespace MorFin_Auth
                 }
                 else
                 {
+                    if (ObjCaptureData == null)
+                    {
+                        ObjCaptureData = new CaptureData();
+                    }
                     ObjCaptureData._ErrorCode = ErrorCode;
                 }
                 // Unlike preview, this runs synchronously on the native callback thread.

@@ -151,7 +151,7 @@ namespace MorFin_Auth.Tests
             Print("FS256");
             FINGER_DEVICE_INFO info = new FINGER_DEVICE_INFO();
 
-            Assert.Equal(0, Auth.Init("FS256", ref info, ""));
+            Assert.Equal(0, Auth.Init("FS256", ref info, null));
             Assert.Equal("FS256", info.Model);
             Assert.NotEmpty(info.SerialNo);
             Assert.Equal(new[] { 256, 360, 500 }, new[] { info.Width, info.Height, info.DPI });
@@ -187,7 +187,8 @@ namespace MorFin_Auth.Tests
             Open();
             List<CaptureData> completions = new List<CaptureData>();
             int previews = 0;
-            Auth.OnCaptureCompleted += (ObjCaptureData) => Collect(completions, ObjCaptureData);
+            MorFinAuth.OnCaptureCompletedDataHandler collect = (ObjCaptureData) => Collect(completions, ObjCaptureData);
+            Auth.OnCaptureCompleted += collect;
             Auth.OnPreview += (ObjCaptureData) => Interlocked.Increment(ref previews);
 
             Assert.Equal(0, Auth.StartCapture(3000, 40));
@@ -200,6 +201,13 @@ namespace MorFin_Auth.Tests
             Assert.InRange(completed.Quality, 60, 100);
             Assert.InRange(completed.Nfiq, 1, 2);
             Assert.True(previews > 0);
+
+            // With no completion handler the capture still ends, and the program goes on.
+            Auth.OnCaptureCompleted -= collect;
+            int quality;
+            int nfiq;
+            Assert.Equal(0, Auth.StartCapture(3000, 40));
+            Assert.True(WaitFor(() => Auth.AutoCapture(out quality, out nfiq, 1000, 40) == 0));
         }
 
         [Fact]
@@ -311,16 +319,11 @@ namespace MorFin_Auth.Tests
         [Fact]
         public void WriteLog_RecordsAFailedCallBesideTheApplication()
         {
-            Print("FS256");
             string log = Path.Combine(AppDir, "MorFin_Auth_CSharp_Log", DateTime.Now.ToString("yyyyMMddHH") + ".txt");
             long before = File.Exists(log) ? new FileInfo(log).Length : 0;
 
-            Assert.Throws<Exception>(() =>
-            {
-                FINGER_DEVICE_INFO info = new FINGER_DEVICE_INFO();
-                Auth.Init("FS256", ref info, null);
-            });
-            Assert.Contains("MorFin_Auth.InitDevice: System.ArgumentNullException", File.ReadAllText(log).Substring((int)before));
+            Assert.Throws<Exception>(() => Auth.IsConnected(null));
+            Assert.Contains("MorFin_Auth.IsConnected: System.NullReferenceException", File.ReadAllText(log).Substring((int)before));
         }
 
         [Fact]
