@@ -6,14 +6,30 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using MorFin_Auth;
 using Xunit;
 
 // The scanner folder and the native state are one per process.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AssemblyFixture(typeof(MorFin_Auth.Tests.QuietExit))]
 
 namespace MorFin_Auth.Tests
 {
+    /// <summary>
+    /// Disposed after the last test. Mono crashes when a native thread calls into it while it
+    /// shuts down, so this lets the stand-in's watcher (every 100 ms) report the last test's
+    /// unplug first; and it waits on a Task.Delay, so that Mono's timer has started before the
+    /// runner's own timer at exit, where starting it races the shutdown.
+    /// </summary>
+    public class QuietExit : IDisposable
+    {
+        public void Dispose()
+        {
+            Task.Delay(1000).Wait();
+        }
+    }
+
     /// <summary>
     /// The wrapper's jobs, each through new MorFinAuth() over the scanner stand-in, with prints
     /// drawn here into a fresh folder named by SCANNER_STUB_DIR.
