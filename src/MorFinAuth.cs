@@ -647,7 +647,11 @@ namespace MorFin_Auth
 
                 // Raised only when a handler is attached; the event is read once, so a handler
                 // removed meanwhile can't make it throw into the native caller.
-                OnCaptureCompleted?.Invoke(ObjCaptureData);
+                OnCaptureCompletedDataHandler CompletedHandler = OnCaptureCompleted;
+                if (CompletedHandler != null)
+                {
+                    CompletedHandler.Invoke(ObjCaptureData);
+                }
             }
             catch (Exception ex)
             {
