@@ -712,15 +712,15 @@ namespace MorFin_Auth
                        PreviewHandler.Invoke(PreviewData);
                    }
                });
-                Thread t2 = new Thread(ts);
+                Thread previewThread = new Thread(ts);
 
                 //Set the priority of the thread.
-                t2.Priority = ThreadPriority.Normal;
-                t2.IsBackground = true;
+                previewThread.Priority = ThreadPriority.Normal;
+                previewThread.IsBackground = true;
 
                 // Started last: a thread that has already ended can't take a priority (Mono
                 // aborts the process).
-                t2.Start();
+                previewThread.Start();
 
             }
             catch (Exception)
@@ -742,7 +742,7 @@ namespace MorFin_Auth
                     // It waits up to about 500 ms for a subscriber and otherwise drops the event.
                     if (OnDeviceDetection == null)
                     {
-                        wait(500);
+                        WaitForDetectionHandler(500);
                     }
                     if (OnDeviceDetection != null)
                     {
@@ -762,10 +762,10 @@ namespace MorFin_Auth
                 }
 
             });
-            Thread t1 = new Thread(ts);
+            Thread detectionThread = new Thread(ts);
 
-            t1.IsBackground = true;
-            t1.Start();
+            detectionThread.IsBackground = true;
+            detectionThread.Start();
         }
 
         private void p_FINGER_POSITION_DETECTION(int ErrorCode, FINGER_POSITION FingerPosition)
@@ -807,7 +807,7 @@ namespace MorFin_Auth
         /// attached. Application.DoEvents pumps messages for the calling thread, here a worker
         /// thread.
         /// </summary>
-        private void wait(int MilliSecond)
+        private void WaitForDetectionHandler(int MilliSecond)
         {
             try
             {
@@ -940,7 +940,7 @@ namespace MorFin_Auth
         /// </summary>
         void ExtractNativeLibs()
         {
-            Assembly thisExe = null;
+            Assembly thisAssembly = null;
             ResourceManager rm = null;
             try
             {
@@ -954,8 +954,8 @@ namespace MorFin_Auth
                 // GetCallingAssembly returns the assembly that called ExtractNativeLibs. Only the
                 // constructor calls it, so this is this library's own assembly; the resources are
                 // looked up there.
-                thisExe = System.Reflection.Assembly.GetCallingAssembly();
-                rm = new ResourceManager("MorFin_Auth.NativeResources", thisExe);
+                thisAssembly = System.Reflection.Assembly.GetCallingAssembly();
+                rm = new ResourceManager("MorFin_Auth.NativeResources", thisAssembly);
                 // A 64-bit process cannot load 32-bit DLLs. The _64 resources are written under
                 // the same file names, so the DllImport name stays fixed.
                 if (IntPtr.Size == 8)
@@ -999,7 +999,7 @@ namespace MorFin_Auth
             finally
             {
                 rm = null;
-                thisExe = null;
+                thisAssembly = null;
             }
         }
     }

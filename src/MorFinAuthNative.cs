@@ -470,15 +470,15 @@ namespace MorFin_Auth
         /// <summary>
         /// This function is used to register the position detection callback.
         /// </summary>
-        /// <param name="p_DEVICE_DETECTION">Function Callback to be registered for device position detection.</param>
+        /// <param name="p_FINGER_POS_DETECTION">Function Callback to be registered for device position detection.</param>
         /// <returns>OK - On success, otherwise Error code.</returns>
-        public static int RegisterFingerPostionDetectionCallback(FINGER_POSITION_DETECTION p_DEVICE_DETECTION)
+        public static int RegisterFingerPostionDetectionCallback(FINGER_POSITION_DETECTION p_FINGER_POS_DETECTION)
         {
             // The same lifetime rule applies: keep the FINGER_POSITION_DETECTION delegate
             // referenced for as long as it stays registered. It is StdCall, like DEVICE_DETECTION.
             // out_FingerPos arrives as the ordinal of FINGER_POSITION, so that enum's member order
             // must match the native values.
-            return Dll.Finger_Auth_RegisterFingerPostionDetectionCallback(p_DEVICE_DETECTION);
+            return Dll.Finger_Auth_RegisterFingerPostionDetectionCallback(p_FINGER_POS_DETECTION);
         }
     }
 }
