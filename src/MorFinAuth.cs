@@ -673,13 +673,9 @@ namespace MorFin_Auth
                     ObjCaptureData._Quality = Quality;
                     try
                     {
-                        Bitmap dataimage;
                         // GDI+ may read the source stream for the bitmap's whole lifetime, so the
                         // stream is left open; a MemoryStream holds no unmanaged resource.
-                        MemoryStream dataws = new MemoryStream(bmpBytes);
-                        //Image
-                        dataimage = new Bitmap(dataws);
-                        ObjCaptureData._AutoCaptureBitmap = dataimage;
+                        ObjCaptureData._AutoCaptureBitmap = new Bitmap(new MemoryStream(bmpBytes));
                     }
                     catch (Exception ex)
                     {
